@@ -149,6 +149,7 @@ namespace PeldeBex.Skald.Example
             for (int i = _objects.Count - 1; i >= 0; i--) Object.Destroy(_objects[i]);
             Console.m_visible = Menu.m_visible = InventoryGui.m_visible = StoreGui.m_visible = Minimap.m_open = false;
             CensorShittyWords.m_blocked.Clear();
+            CensorShittyWords.m_filterSigns = true;
             ZInput.m_keysDown.Clear();
             ZInput.m_keysHeld.Clear();
         }

@@ -275,8 +275,10 @@ public sealed class ZNet : MonoBehaviour
         ZRoutedRpc.instance = new ZRoutedRpc(_server);
     }
 
+    /// <summary>The session ends: each connection is closed.</summary>
     private void OnDestroy()
     {
+        foreach (ZNetPeer peer in _peers.ToArray()) Disconnect(peer);
         ZRoutedRpc.instance = null;
         ZDOMan.instance = null;
         if (instance == this) instance = null;

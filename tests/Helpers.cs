@@ -23,15 +23,15 @@ namespace PeldeBex.Skald.Tests
         }
 
         /// <summary>Takes every patch off, then loads the plug-in; returns what it logged.</summary>
-        internal static string Load(bool headless)
+        internal static string Load(bool headless, string configDir = null)
         {
             new Harmony("tests").UnpatchAll();
             Application.isBatchMode = headless;
-            try { return Logged(() => PluginHost.Load(ConfigDir)); }
+            try { return Logged(() => PluginHost.Load(configDir ?? ConfigDir)); }
             finally
             {
                 Application.isBatchMode = false;
-                _loaded = !headless;
+                _loaded = !headless && configDir == null;
             }
         }
 
