@@ -35,9 +35,7 @@ namespace PeldeBex.Skald.Example
                 Watch();
 
                 Say("She uses the sign.");
-                _world.Player.m_hovering = sign.gameObject;
-                _world.Press(KeyCode.E);
-                _world.Frame();
+                Use(sign);
                 foreach (string line in lines)
                 {
                     TMP_InputField field = EventSystem.current.currentSelectedGameObject.GetComponent<TMP_InputField>();
@@ -57,6 +55,28 @@ namespace PeldeBex.Skald.Example
                 Say("She comes back to 5 m from the sign and listens.");
                 Walk(new Vector3(0f, 0f, -2f));
                 Step(20f);
+
+                Say("She uses the sign once more, reads her verse in the editor, and presses Escape.");
+                Use(sign);
+                _world.Press(KeyCode.Escape);
+                Step(0.5f);
+            }
+        }
+
+        // Use on the sign, then the editor as it shows: its lines and its count.
+        private static void Use(Sign sign)
+        {
+            _world.Player.m_hovering = sign.gameObject;
+            _world.Press(KeyCode.E);
+            _world.Frame();
+            foreach (TMP_InputField field in Resources.FindObjectsOfTypeAll<TMP_InputField>())
+            {
+                if (field.gameObject.activeInHierarchy && field.name.StartsWith("Line"))
+                    System.Console.WriteLine("Editor " + field.name + ": " + field.text);
+            }
+            foreach (TextMeshProUGUI text in Resources.FindObjectsOfTypeAll<TextMeshProUGUI>())
+            {
+                if (text.gameObject.activeInHierarchy && text.name == "Count") System.Console.WriteLine("Editor count: " + text.text);
             }
         }
 

@@ -28,6 +28,8 @@ namespace PeldeBex.Skald.Example
         public static World Start(bool server, string playerName)
         {
             var world = new World();
+            // The word filter's list, as the game ships one.
+            CensorShittyWords.m_blocked.Add("damn");
             GameObject main = world.Make("_GameMain", false);
             ZNetScene scene = main.AddComponent<ZNetScene>();
             scene.m_prefabs.Add(world.Prefab("sign", typeof(ZNetView), typeof(Sign), typeof(TextMeshProUGUI), typeof(Collider)));
