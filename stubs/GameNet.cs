@@ -26,8 +26,6 @@ public static class StringExtensionMethods
 
 public struct ZDOID : IEquatable<ZDOID>
 {
-    public static readonly ZDOID None = new ZDOID(0L, 0u);
-
     public ZDOID(long userID, uint id)
     {
         UserID = userID;
@@ -132,7 +130,6 @@ public sealed class ZPackage
     }
 
     public void Write(int data) { _writer.Write(data); }
-    public void Write(long data) { _writer.Write(data); }
     public void Write(string data) { _writer.Write(data); }
 
     /// <summary>The length, then the bytes.</summary>
@@ -149,7 +146,6 @@ public sealed class ZPackage
     }
 
     public int ReadInt() { return _reader.ReadInt32(); }
-    public long ReadLong() { return _reader.ReadInt64(); }
     public string ReadString() { return _reader.ReadString(); }
     public ZDOID ReadZDOID() { return new ZDOID(_reader.ReadInt64(), _reader.ReadUInt32()); }
     public byte[] ReadByteArray() { return _reader.ReadBytes(_reader.ReadInt32()); }

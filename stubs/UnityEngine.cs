@@ -109,7 +109,6 @@ namespace UnityEngine
 
         public Transform transform { get; }
         public int layer;
-        public GameObject gameObject { get { return this; } }
         public Scene scene { get { return new Scene(true); } }
         public bool activeSelf { get { return _active; } }
         public bool activeInHierarchy
