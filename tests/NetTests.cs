@@ -22,13 +22,16 @@ namespace PeldeBex.Skald.Tests
             SendBody(from, sign, VerseWire.EncodeWrite(lines));
         }
 
-        internal static void SendBody(long from, Sign sign, byte[] body)
+        internal static void SendBody(long from, Sign sign, byte[] body) { Receive(from, "Write", sign, body); }
+
+        /// <summary>A verse RPC from another machine: wire version 1, the sign's ZDO id, the body.</summary>
+        internal static void Receive(long from, string method, Sign sign, byte[] body)
         {
             var pkg = new ZPackage();
             pkg.Write(1);
             pkg.Write(sign.m_nview.GetZDO().m_uid);
             pkg.Write(body);
-            ZRoutedRpc.instance.Receive(from, Rpc("Write"), pkg);
+            ZRoutedRpc.instance.Receive(from, Rpc(method), pkg);
         }
 
         /// <summary>The last answer sent to that peer, if any.</summary>
@@ -129,11 +132,7 @@ namespace PeldeBex.Skald.Tests
 
         private void Answer(long from, WriteResult result)
         {
-            var pkg = new ZPackage();
-            pkg.Write(1);
-            pkg.Write(SignZdo.m_uid);
-            pkg.Write(VerseWire.EncodeAnswer(result));
-            ZRoutedRpc.instance.Receive(from, NetTests.Rpc("WriteAnswer"), pkg);
+            NetTests.Receive(from, "WriteAnswer", Sign, VerseWire.EncodeAnswer(result));
         }
 
         [Fact]
