@@ -18,6 +18,9 @@ namespace PeldeBex.Skald.Example
         /// <summary>The prefab of the sound that each spoken line plays (ModConfig's default).</summary>
         public const string VerseSound = "sfx_skald_verse";
 
+        // What a sign is made of, for the prefab and for each sign placed.
+        private static readonly Type[] SignParts = { typeof(ZNetView), typeof(Sign), typeof(TextMeshProUGUI), typeof(Collider) };
+
         private readonly List<GameObject> _objects = new List<GameObject>();
         private readonly List<GameObject> _updated = new List<GameObject>();
 
@@ -32,7 +35,7 @@ namespace PeldeBex.Skald.Example
             CensorShittyWords.m_blocked.Add("damn");
             GameObject main = world.Make("_GameMain", false);
             ZNetScene scene = main.AddComponent<ZNetScene>();
-            scene.m_prefabs.Add(world.Prefab("sign", typeof(ZNetView), typeof(Sign), typeof(TextMeshProUGUI), typeof(Collider)));
+            scene.m_prefabs.Add(world.Prefab("sign", SignParts));
             scene.m_prefabs.Add(world.Prefab(VerseSound, typeof(ZSFX)));
             main.AddComponent<ZNet>();
             ZNet.m_openServer = server;
@@ -69,7 +72,7 @@ namespace PeldeBex.Skald.Example
         /// <summary>A sign made from the sign prefab, its text set as a player writes it.</summary>
         public Sign PlaceSign(Vector3 at, string text)
         {
-            GameObject go = Make("sign", false, typeof(ZNetView), typeof(Sign), typeof(TextMeshProUGUI), typeof(Collider));
+            GameObject go = Make("sign", false, SignParts);
             go.transform.position = at;
             Collider board = go.GetComponent<Collider>();
             board.center = new Vector3(0f, 1.5f, 0f);

@@ -87,12 +87,11 @@ namespace PeldeBex.Core
             // The first look only takes note: the handshake has handed over the values so far.
             if (_lastSeen != null && seen != _lastSeen)
             {
+                var pkg = new ZPackage();
+                Write(pkg);
                 foreach (ZNetPeer peer in net.GetPeers())
                 {
-                    if (!VersionHandshake.IsValidated(peer.m_rpc)) continue;
-                    var pkg = new ZPackage();
-                    Write(pkg);
-                    peer.m_rpc.Invoke(_mod.RpcName(RpcMethod), pkg);
+                    if (VersionHandshake.IsValidated(peer.m_rpc)) peer.m_rpc.Invoke(_mod.RpcName(RpcMethod), pkg);
                 }
                 Log.Debug("Sent the changed settings to the validated peers.");
             }
