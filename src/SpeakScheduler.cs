@@ -262,8 +262,9 @@ namespace PeldeBex.Skald
             List<long> drop = null;
             foreach (KeyValuePair<long, SignState> kv in _signs)
             {
-                // The speaking sign is never dropped, so ContinueSpeaking can still restore it.
-                if (kv.Key == _speaking) continue;
+                // The speaking sign is never dropped, so ContinueSpeaking can still restore it. Nor
+                // is a sign already seen in this poll, because Tick reads it again after a hard prune.
+                if (kv.Key == _speaking || kv.Value.LastSeen == now) continue;
                 if (now - kv.Value.LastSeen > ForgetAfterSeconds
                     || (hard && now - kv.Value.LastStart >= CooldownSeconds && kv.Value.Armed))
                 {
@@ -272,8 +273,10 @@ namespace PeldeBex.Skald
                 }
             }
             if (drop != null) foreach (long id in drop) _signs.Remove(id);
-            // If nothing could be dropped, every sign is forgotten, including the cooldowns.
-            if (hard && _signs.Count >= MaxTracked) _signs.Clear();
+            // If nothing could be dropped, every sign not yet seen in this poll is forgotten,
+            // including the cooldowns.
+            if (hard && _signs.Count >= MaxTracked)
+                foreach (long id in new List<long>(_signs.Keys)) if (_signs[id].LastSeen != now) _signs.Remove(id);
         }
 
         /// <summary>

@@ -41,9 +41,10 @@ namespace PeldeBex.Skald
         /// <summary>A sign's id, taken from its ZDO id.</summary>
         public static long IdOf(ZDOID uid)
         {
-            // Folds the two parts of the ZDO id into one number, for example UserID 2 and ID 5
-            // give 2 * 1000003 + 5 = 2000011. Zero means "no sign" throughout.
-            return uid.UserID * 1000003L + uid.ID;
+            // Folds the two parts of the ZDO id into one number, the ID in the low 32 bits, for
+            // example UserID 2 and ID 5 give 2 * 2^32 + 5 = 8589934597. Zero means "no sign"
+            // throughout.
+            return (uid.UserID << 32) + uid.ID;
         }
 
         public static long IdOf(Sign sign)

@@ -26,6 +26,8 @@ namespace PeldeBex.Skald
         private static readonly Color NoteColor = new Color(0.85f, 0.8f, 0.7f, 0.85f);
 
         private static GameObject _root;
+        /// <summary>The canvas OwnCanvas made; null while the editor sits on one of the game's.</summary>
+        private static GameObject _canvas;
         private static TMP_InputField[] _fields;
         private static TextMeshProUGUI _count;
         private static TMP_FontAsset _font;
@@ -240,6 +242,9 @@ namespace PeldeBex.Skald
             _sign = null;
             if (_root != null) UnityEngine.Object.Destroy(_root);
             _root = null;
+            // The editor's own canvas goes with it, so a rebuild does not leave one behind.
+            if (_canvas != null) UnityEngine.Object.Destroy(_canvas);
+            _canvas = null;
             _fields = null;
             _count = null;
         }
@@ -324,6 +329,7 @@ namespace PeldeBex.Skald
         private static Transform OwnCanvas()
         {
             var go = new GameObject("SkaldCanvas", typeof(RectTransform));
+            _canvas = go;
             // Kept across scene loads, together with the editor parented to it.
             UnityEngine.Object.DontDestroyOnLoad(go);
             var canvas = go.AddComponent<Canvas>();
@@ -393,6 +399,9 @@ namespace PeldeBex.Skald
             field.caretColor = TextColor;
             field.customCaretColor = true;
             field.selectionColor = new Color(1f, 0.8f, 0.4f, 0.35f);
+            // Focus completes after Tick has put the caret at the end, so selecting all on focus
+            // would select the line and typing would replace it.
+            field.onFocusSelectAll = false;
             field.targetGraphic = image;
 
             int captured = index;

@@ -58,6 +58,9 @@ namespace PeldeBex.Skald
             // Each step shortens the prefix by one character and encodes it again.
             for (; take > 0; take--)
             {
+                // A cut between the two halves of a surrogate pair would leave a lone half, which
+                // encodes as a replacement character.
+                if (char.IsHighSurrogate(line[take - 1])) continue;
                 var bytes = System.Text.Encoding.UTF8.GetBytes(line.Substring(0, take));
                 if (bytes.Length <= MaxLineBytes) return bytes;
             }

@@ -125,6 +125,7 @@ namespace TMPro
         public Color caretColor;
         public bool customCaretColor;
         public Color selectionColor;
+        public bool onFocusSelectAll = true;
 
         public string text
         {

@@ -110,5 +110,16 @@ namespace PeldeBex.Skald.Tests
             Assert.Equal(SpeakKind.Line, s.Tick(2, Seen(At(1, 3f)), false, true)[0].Kind);
             Assert.Equal(SpeakKind.Stopped, s.Tick(3, Seen(At(1, 3f)), false, false)[0].Kind);
         }
+
+        [Fact]
+        public void AFullTableKeepsTheSignsAlreadySeenInThePoll()
+        {
+            var s = new SpeakScheduler();
+            var far = new List<Sighting>();
+            for (int i = 1; i <= SpeakScheduler.MaxTracked; i++) far.Add(At(i, 30f));
+            s.Tick(0, far, false, true);
+            // A new sign after a known one fills the table mid-poll; the known one still speaks.
+            Assert.Equal(1, s.Tick(1, Seen(At(1, 3f), At(9999, 30f)), false, true)[0].SignId);
+        }
     }
 }
