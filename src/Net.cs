@@ -408,7 +408,7 @@ namespace PeldeBex.Skald
                     string[] lines;
                     // The length prefix is checked against this ceiling
                     // before anything is allocated for it.
-                    if (!TryRead(pkg, 16418, out rest) || !VerseWire.TryDecodeWrite(rest, out lines))
+                    if (!TryRead(pkg, VerseWire.MaxMessageBytes, out rest) || !VerseWire.TryDecodeWrite(rest, out lines))
                     {
                         result = WriteResult.Malformed;
                     }

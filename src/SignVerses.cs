@@ -189,7 +189,7 @@ namespace PeldeBex.Skald
                 Verse verse = Read(sign);
                 if (verse == null)
                 {
-                    face = "(an empty verse sign)";
+                    face = VerseText.EmptyHint;
                 }
                 else if (!HiddenByMe(verse))
                 {
@@ -225,7 +225,7 @@ namespace PeldeBex.Skald
             string block;
             if (verse == null)
             {
-                block = "(an empty verse sign)";
+                block = VerseText.EmptyHint;
             }
             else if (HiddenByMe(verse))
             {

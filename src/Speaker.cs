@@ -57,7 +57,7 @@ namespace PeldeBex.Skald
         {
             Scheduler.Reset();
             // Reset puts the cooldown back to the default of 60 seconds.
-            Scheduler.CooldownSeconds = 60;
+            Scheduler.CooldownSeconds = SpeakScheduler.DefaultCooldownSeconds;
             Seen.Clear();
             ById.Clear();
             SpokenLog.Clear();
@@ -213,7 +213,7 @@ namespace PeldeBex.Skald
                 {
                     // The offset is relative to the sign, putting the line a little above its centre.
                     Vector3 above = SignVerses.Center(sign) - sign.transform.position + Vector3.up * 1.2f;
-                    chat.SetNpcText(sign.gameObject, above, 22f, e.Duration, "", e.Text, false);
+                    chat.SetNpcText(sign.gameObject, above, SpeakScheduler.CullDistance, e.Duration, "", e.Text, false);
 
                     // The call reports nothing, so check that the bubble is there.
                     Chat.NpcText bubble = chat.FindNpcText(sign.gameObject);

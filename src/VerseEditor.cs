@@ -314,7 +314,7 @@ namespace PeldeBex.Skald
             }
 
             // Just under the last row: 50 + 8 × 38 + 4 = 358.
-            float buttonY = 50f + 8 * 38f + 4f;
+            float buttonY = 50f + VerseText.MaxLines * 38f + 4f;
             var note = Text(panel, "Note", 15f, NoteColor, TextAlignmentOptions.TopLeft);
             Place(note.rectTransform, Pad, buttonY, Width - 2 * Pad, 26f);
             note.text = $"Up to {PeldeBex.Skald.VerseText.MaxLines} lines of {PeldeBex.Skald.VerseText.MaxLineChars} characters. " +
