@@ -306,7 +306,7 @@ namespace PeldeBex.Skald
 
             // The game's line background, so the eight lines look like one text area.
             var lineBg = input.m_inputField != null ? input.m_inputField.GetComponent<Image>() : null;
-            _fields = new TMP_InputField[PeldeBex.Skald.VerseText.MaxLines];
+            _fields = new TMP_InputField[VerseText.MaxLines];
             for (int i = 0; i < _fields.Length; i++)
             {
                 float y = 50f + i * 38f;
@@ -317,7 +317,7 @@ namespace PeldeBex.Skald
             float buttonY = 50f + VerseText.MaxLines * 38f + 4f;
             var note = Text(panel, "Note", 15f, NoteColor, TextAlignmentOptions.TopLeft);
             Place(note.rectTransform, Pad, buttonY, Width - 2 * Pad, 26f);
-            note.text = $"Up to {PeldeBex.Skald.VerseText.MaxLines} lines of {PeldeBex.Skald.VerseText.MaxLineChars} characters. " +
+            note.text = $"Up to {VerseText.MaxLines} lines of {VerseText.MaxLineChars} characters. " +
                         "Enter for the next line, Escape to cancel.";
 
             Button(panel, "Save", Width - Pad - 120f, buttonY + 30f, () => Close(true));
@@ -392,7 +392,7 @@ namespace PeldeBex.Skald
             field.fontAsset = _font;
             field.pointSize = 18f;
             // Sixty characters per line, the same limit Check applies to each line.
-            field.characterLimit = PeldeBex.Skald.VerseText.MaxLineChars;
+            field.characterLimit = VerseText.MaxLineChars;
             field.lineType = TMP_InputField.LineType.SingleLine;
             field.contentType = TMP_InputField.ContentType.Standard;
             field.richText = false;

@@ -39,7 +39,7 @@ namespace PeldeBex.Skald
                 w.Write((byte)n);
                 for (int i = 0; i < n; i++)
                 {
-                    var bytes = System.Text.Encoding.UTF8.GetBytes(lines[i] ?? "");
+                    var bytes = Encoding.UTF8.GetBytes(lines[i] ?? "");
                     // Only lines over 1024 bytes go through the slower cut.
                     if (bytes.Length > MaxLineBytes) bytes = Truncate(lines[i]);
                     w.Write((ushort)bytes.Length);
@@ -61,7 +61,7 @@ namespace PeldeBex.Skald
                 // A cut between the two halves of a surrogate pair would leave a lone half, which
                 // encodes as a replacement character.
                 if (char.IsHighSurrogate(line[take - 1])) continue;
-                var bytes = System.Text.Encoding.UTF8.GetBytes(line.Substring(0, take));
+                var bytes = Encoding.UTF8.GetBytes(line.Substring(0, take));
                 if (bytes.Length <= MaxLineBytes) return bytes;
             }
             return new byte[0];
@@ -89,7 +89,7 @@ namespace PeldeBex.Skald
                         if (ms.Length - ms.Position < 2) return false;
                         int len = r.ReadUInt16();
                         if (len > MaxLineBytes || len > ms.Length - ms.Position) return false;
-                        all[i] = System.Text.Encoding.UTF8.GetString(r.ReadBytes(len));
+                        all[i] = Encoding.UTF8.GetString(r.ReadBytes(len));
                     }
                     if (ms.Position != data.Length) return false; // no trailing bytes
                     lines = all;
