@@ -147,10 +147,9 @@ namespace PeldeBex.Skald
 
             foreach (SpeakEvent e in events)
             {
-                bool known = ById.TryGetValue(e.SignId, out Sign sign);
                 // A Stopped event can name a sign that was not listed this poll. Then there is
                 // nothing to clear.
-                if (!known || sign == null) { sign = null; }
+                ById.TryGetValue(e.SignId, out Sign sign);
 
                 switch (e.Kind)
                 {
