@@ -144,11 +144,11 @@ namespace PeldeBex.Skald
                 string[] lines = new string[verse.Lines.Length];
                 for (int i = 0; i < lines.Length; i++)
                 {
-                    string word = verse.Lines[i];
+                    string filtered = verse.Lines[i];
                     // A filter that throws leaves the line as written.
-                    try { CensorShittyWords.Filter(verse.Lines[i], out word); }
-                    catch (Exception) { word = verse.Lines[i]; }
-                    lines[i] = VerseText.CleanLine(word);
+                    try { CensorShittyWords.Filter(verse.Lines[i], out filtered); }
+                    catch (Exception) { filtered = verse.Lines[i]; }
+                    lines[i] = VerseText.CleanLine(filtered);
                 }
                 st.FilteredLines = lines;
             }
